@@ -1,0 +1,207 @@
+using bosxixi.Toolkit;
+using MoviesFinder;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace spfs
+{
+    class UpdateTheFileAttributeTask : ITask
+    {
+        public class FFProbeProfile
+        {
+            public class Rootobject
+            {
+                public Stream[] streams { get; set; }
+                public Format format { get; set; }
+            }
+
+            public class Format
+            {
+                public string duration { get; set; }
+            }
+
+            public class Tags
+            {
+                public string major_brand { get; set; }
+                public string minor_version { get; set; }
+                public string compatible_brands { get; set; }
+                public DateTime? creation_time { get; set; }
+                public string title { get; set; }
+                public string encoder { get; set; }
+                public string comment { get; set; }
+            }
+
+            public class Stream
+            {
+                public string profile { get; set; }
+                public string codec_type { get; set; }
+                public int width { get; set; }
+                public int height { get; set; }
+                public string duration { get; set; }
+                public Tags1 tags { get; set; }
+                public int? channels { get; set; }
+                public int? bits_per_sample { get; set; }
+            }
+
+            public class Disposition
+            {
+                public int _default { get; set; }
+                public int dub { get; set; }
+                public int original { get; set; }
+                public int comment { get; set; }
+                public int lyrics { get; set; }
+                public int karaoke { get; set; }
+                public int forced { get; set; }
+                public int hearing_impaired { get; set; }
+                public int visual_impaired { get; set; }
+                public int clean_effects { get; set; }
+                public int attached_pic { get; set; }
+                public int timed_thumbnails { get; set; }
+            }
+
+            public class Tags1
+            {
+                public string title { get; set; }
+                public string language { get; set; }
+            }
+
+        }
+
+        /// <summary>
+        /// Reads the first stored value for the key as JSON. Returns null when no value is found.
+        /// </summary>
+        public static async Task<FFProbeProfile.Rootobject> GetIndexRuntime(string key)
+        {
+            var filename = "";
+            var _data = await FinderServiceX.Create(filename).GetValuesAsync(key);
+            return _data?.FirstOrDefault()?.Value?.FromJSONObject<FFProbeProfile.Rootobject>();
+        }
+
+        public string TheFileKey { get; set; }
+
+        public async Task RunAsync()
+        {
+            using var _context = new DataContext();
+            // Only files with an IMDb ID that still lack an audio channel count or a duration are
+            // picked up. Once both are set, the file drops out of later runs.
+            var queriable = _context.Files.Where(c => c.IMDbID != null && (c.AudioChannelCount == null || c.DurationSeconds == null)).AsQueryable();
+            if (TheFileKey.IsNotNullOrEmptyString())
+            {
+                queriable = queriable.Where(c => c.Key == TheFileKey);
+            }
+            // The keys are loaded into an array before the loop, so the query is finished before
+            // each file is saved.
+            var result = queriable.Select(c => c.Key).ToArray();
+            if (!result.IsNullOrCountEqualsZero())
+                foreach (var key in result)
+                {
+                    await UpdateTheFileAttributeAsync(_context, key);
+                }
+        }
+
+        private async Task UpdateTheFileAttributeAsync(DataContext _context, string theFileKey)
+        {
+            var theFile = _context.Files.Find(theFileKey);
+            // This key has to match the one the probe results were stored under: the IMDb ID plus
+            // the stable hash of the file key.
+            var ffProbeData = _context.KeyValues.Find($"SMF_MediaProfile_{theFile.IMDbID}_{theFileKey.GetStableHashCode()}");
+
+            if (theFile != null && ffProbeData != null)
+            {
+                var ffProbeProfile = JsonConvert.DeserializeObject<FFProbeProfile.Rootobject>(ffProbeData.Value);
+
+                // Subtitle fields are set only when at least one subtitle stream exists. Otherwise
+                // earlier values are kept.
+                var SubtitleStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "subtitle")?.ToList();
+                if (!SubtitleStreams.IsNullOrCountEqualsZero())
+                {
+                    theFile.SubtitleCount = SubtitleStreams.Count;
+                    var languages = SubtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.language))?.ToArray();
+                    if (languages.Length > 0)
+                    {
+                        // Streams without a language are left out, so positions here may not line
+                        // up with the titles list.
+                        theFile.SubtitleLanguages = string.Join(",", languages.Select(c => c.tags?.language));
+                    }
+                    var titles = SubtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.title))?.ToArray();
+                    if (titles.Length > 0)
+                    {
+                        theFile.SubtitleLanguageTitles = string.Join(",", titles.Select(c => c.tags?.title));
+                    }
+                }
+
+                var videoStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "video")?.ToList();
+                if (!videoStreams.IsNullOrCountEqualsZero())
+                {
+                    // Width and height are each taken as a maximum on their own, so they can come
+                    // from different streams. For example, 1920x800 and 1440x1080 give 1920x1080.
+                    theFile.VideoWidth = videoStreams.Max(c => c.width);
+                    theFile.VideoHeight = videoStreams.Max(c => c.height);
+                }
+
+                var profileStreams = ffProbeProfile?.streams?.Where(c => !string.IsNullOrEmpty(c.profile))?.ToList();
+                // The HEVC and HDR flags are only rewritten when some stream reports a profile.
+                // Otherwise the stored values stay as they were.
+                if (!profileStreams.IsNullOrCountEqualsZero())
+                {
+                    // Every stream with a profile is checked, audio included. A match on "main 10"
+                    // ignores case.
+                    if (profileStreams.Any(x => x.profile.ToLower() == "main 10"))
+                    {
+                        theFile.IsHEVC = true;
+                    }
+                    else
+                    {
+                        theFile.IsHEVC = false;
+                    }
+                    // Only streams that report a profile count here. Streams without one never set
+                    // HDR.
+                    if (profileStreams.Any(x => x.bits_per_sample == 10))
+                    {
+                        theFile.IsHDR = true;
+                    }
+                    else
+                    {
+                        theFile.IsHDR = false;
+                    }
+                }
+
+                if (theFile.DurationSeconds == null)
+                {
+                    var videoDuration = ffProbeProfile?.format.duration;
+                    if (!videoDuration.IsNullOrCountEqualsZero())
+                    {
+                        var max_videoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration)));
+                        theFile.DurationSeconds = (long)max_videoDuration.TotalSeconds;
+                    }
+                }
+                // This is the fallback when the container gives no duration: the longest video
+                // stream wins. For example, "5400.7" and "5399.9" give 5400.7, which the cast cuts
+                // to 5400.
+                if (theFile.DurationSeconds == null)
+                {
+                    var durationStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "video")?.Where(c => c.duration != null)?.ToList();
+                    if (!durationStreams.IsNullOrCountEqualsZero())
+                    {
+                        var durationSeconds = TimeSpan.FromSeconds(durationStreams.Max(d => double.Parse(d.duration)));
+                        theFile.DurationSeconds = (long)durationSeconds.TotalSeconds;
+                    }
+                }
+                var audioStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "audio")?.ToList();
+                if (!audioStreams.IsNullOrCountEqualsZero())
+                {
+                    // Max over nullable counts skips nulls. If no audio stream reports channels,
+                    // the count stays null and the file is selected again next run.
+                    theFile.AudioChannelCount = audioStreams.Max(d => d.channels);
+                }
+
+                // Changes are saved once per file, so files handled before a failing one keep
+                // their updates.
+                await _context.SaveChangesAsync();
+            }
+        }
+    }
+}
