@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -82,6 +83,42 @@ namespace spfs
         public static async Task SetValueAndSaveAsync(this DataContext urlContext, string key, string value)
         {
             var set = await TrySetAsync(urlContext, key, value, throwError: true);
+        }
+        /// <summary>
+        /// The distinct IMDb ids of the stored files: those in ids when it is not empty, else id
+        /// with season s and episode e where given; null when there is neither.
+        /// </summary>
+        public static async Task<List<string>> GetFiles(this DataContext context, string id, string[] ids, int? s, int? e)
+        {
+            if (ids.IsNotNullOrCountEqualsZero())
+            {
+                return await context.Files.Where(c => ids.Contains(c.IMDbID)).Select(c => c.IMDbID).Distinct().ToListAsync();
+            }
+            if (id.IsNullOrEmptyString())
+            {
+                return null;
+            }
+            var files = context.Files.Where(c => c.IMDbID == id);
+            if (s != null) files = files.Where(c => c.Season == s);
+            if (e != null) files = files.Where(c => c.Episode == e);
+            return await files.Select(c => c.IMDbID).Distinct().ToListAsync();
+        }
+        public static async Task<List<string>> GetSimpleIMDbIDsAsync(this DataContext context)
+        {
+            return await context.Files.Select(c => c.IMDbID).Distinct().ToListAsync();
+        }
+        public static async Task<List<TheFile>> GetTVShowIndexIncludeImdbIDsAsync(this DataContext context)
+        {
+            return await context.Files.Where(c => c.Season != null).ToListAsync();
+        }
+        /// <summary>
+        /// The stored file with this file's IMDb id, with its Entries so that Url and Uri are
+        /// filled; null when there is none.
+        /// </summary>
+        public static TheFile LocalPath(this TheFile file)
+        {
+            using var context = new DataContext();
+            return context.Files.Include(c => c.Entries).FirstOrDefault(c => c.IMDbID == file.IMDbID);
         }
         /// <summary>
         /// Returns false on any exception unless throwError is set, in which case the original

@@ -281,7 +281,7 @@ namespace spfs
                 context.FileEntries.Add(entry);
                 await context.SaveChangesAsync();
                 WriteMessage("Add Entry " + theFile.FileName);
-                await new DurationEmptyTask().RunAsync();
+                await new UpdateTheFileAttributeTask().RunAsync();
             }
         }
 
