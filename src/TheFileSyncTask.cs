@@ -34,7 +34,7 @@ namespace spfs
         public async Task RunAsync()
         {
             Utils.Log("TheFileSyncTask v1.2");
-            using var context = new DataContext();
+            using var context = this.context = new DataContext();
             var logs = new List<string>();
             await SyncGroupAsync();
             if (logs.IsNotNullOrCountEqualsZero()) Utils.Log(string.Join(System.Environment.NewLine, logs));

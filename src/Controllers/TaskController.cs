@@ -45,10 +45,11 @@ namespace spfs.Controllers
 
                 var host = EnvConfig.GetHost();
                 var response = await (host + @"/api/Version").GetUrlStringAsync();
-                // An empty reply from the host's version endpoint means it is unreachable; this
-                // path returns without calling Set.
+                // An empty reply from the host's version endpoint means it is unreachable; the lock
+                // is released so that a later call can try again.
                 if (response.IsNullOrEmptyString())
                 {
+                    locker.Set();
                     return BadRequest($"unable to reach host: {host}, make port is redirected");
                 }
 
