@@ -11,7 +11,6 @@ namespace MoviesFinder
 {
     public class KeyValue
     {
-        public string Key { get; set; }
         public string Value { get; set; }
         public string P2 { get; set; }
     }
