@@ -2,6 +2,7 @@ using bosxixi.Toolkit;
 using MoviesFinder;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -37,6 +38,7 @@ namespace spfs
             public class Stream
             {
                 public string profile { get; set; }
+                public string codec_name { get; set; }
                 public string codec_type { get; set; }
                 public int width { get; set; }
                 public int height { get; set; }
@@ -147,9 +149,9 @@ namespace spfs
                 // Otherwise the stored values stay as they were.
                 if (!profileStreams.IsNullOrCountEqualsZero())
                 {
-                    // Every stream with a profile is checked, audio included. A match on "main 10"
-                    // ignores case.
-                    if (profileStreams.Any(x => x.profile.ToLower() == "main 10"))
+                    // Every stream with a profile is checked, audio included: an HEVC stream of any
+                    // profile, or a "main 10" profile, which ignores case.
+                    if (profileStreams.Any(x => x.codec_name == "hevc" || x.profile.ToLower() == "main 10"))
                     {
                         theFile.IsHEVC = true;
                     }
@@ -171,10 +173,10 @@ namespace spfs
 
                 if (theFile.DurationSeconds == null)
                 {
-                    var videoDuration = ffProbeProfile?.format.duration;
+                    var videoDuration = ffProbeProfile?.format?.duration;
                     if (!videoDuration.IsNullOrCountEqualsZero())
                     {
-                        var max_videoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration)));
+                        var max_videoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration, CultureInfo.InvariantCulture)));
                         theFile.DurationSeconds = (long)max_videoDuration.TotalSeconds;
                     }
                 }
@@ -186,7 +188,7 @@ namespace spfs
                     var durationStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "video")?.Where(c => c.duration != null)?.ToList();
                     if (!durationStreams.IsNullOrCountEqualsZero())
                     {
-                        var durationSeconds = TimeSpan.FromSeconds(durationStreams.Max(d => double.Parse(d.duration)));
+                        var durationSeconds = TimeSpan.FromSeconds(durationStreams.Max(d => double.Parse(d.duration, CultureInfo.InvariantCulture)));
                         theFile.DurationSeconds = (long)durationSeconds.TotalSeconds;
                     }
                 }

@@ -19,8 +19,7 @@ namespace spfs.Tests
             Assert.Equal(("v2", "A", "B", "C"), (row.Value, row.P0, row.P1, row.P2));
             // A_BB_C starts with A_B but its second segment is BB.
             Assert.Equal("A_B_C", Assert.Single(await server.GetJson<KeyValue[]>("api/KeyValue/StartsWith?k=A_B")).Key);
-            // An empty third segment still filters P2.
-            Assert.Equal(HttpStatusCode.NotFound, (await server.Get("api/KeyValue/StartsWith?k=A_B_")).StatusCode);
+            Assert.Equal("A_B_C", Assert.Single(await server.GetJson<KeyValue[]>("api/KeyValue/StartsWith?k=A_B_")).Key);
             Assert.Equal(HttpStatusCode.NotFound, (await server.Get("api/KeyValue/StartsWith?k=X")).StatusCode);
         }
 

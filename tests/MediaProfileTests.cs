@@ -18,12 +18,12 @@ namespace spfs.Tests
             Assert.Equal(2, (await server.GetJson<TheFile[]>("api/Finder/GetFilesDurationEmpty")).Length);
 
             await server.Set("SMF_MediaProfile_tt1375666_" + "Inception.mkv_1000".GetStableHashCode(), @"{""format"":{""duration"":""8880.5""},""streams"":[
-                {""codec_type"":""video"",""profile"":""Main 10"",""width"":1920,""height"":800,""bits_per_sample"":10},
+                {""codec_name"":""hevc"",""codec_type"":""video"",""profile"":""Main"",""width"":1920,""height"":800,""bits_per_sample"":10},
                 {""codec_type"":""audio"",""profile"":""LC"",""channels"":6},
                 {""codec_type"":""subtitle"",""tags"":{""language"":""eng"",""title"":""English""}},
                 {""codec_type"":""subtitle"",""tags"":{""language"":""fre""}}]}");
-            // Without format.duration the longest video stream's duration is taken.
-            await server.Set("SMF_MediaProfile_tt0133093_" + "The.Matrix.1999.mkv_1000".GetStableHashCode(), @"{""format"":{},""streams"":[
+            // Without a format the longest video stream's duration is taken.
+            await server.Set("SMF_MediaProfile_tt0133093_" + "The.Matrix.1999.mkv_1000".GetStableHashCode(), @"{""streams"":[
                 {""codec_type"":""video"",""profile"":""High"",""width"":1280,""height"":720,""duration"":""8160.2""},
                 {""codec_type"":""video"",""width"":640,""height"":360,""duration"":""8170.9""},
                 {""codec_type"":""audio"",""channels"":2}]}");

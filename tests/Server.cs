@@ -56,6 +56,8 @@ namespace spfs.Tests
             var config = Path.Combine(Root, "config.json");
             File.WriteAllText(config, Config.ToJSONString());
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Root };
+            // A culture that writes decimals with a comma, as many users' machines do.
+            info.Environment["LC_ALL"] = "de_DE.UTF-8";
             info.ArgumentList.Add(typeof(Program).Assembly.Location);
             info.ArgumentList.Add(config);
             process = Process.Start(info);

@@ -48,9 +48,7 @@ namespace spfs.Controllers
                     {
                         iqr = iqr.Where(c=>c.P1==ks[1]);
                     }
-                    // Unlike the other parts, P2 is filtered even when empty, so a key such as
-                    // "a_b__c" only matches records whose P2 equals the empty string.
-                    if (i == 2)
+                    if (i == 2 && !string.IsNullOrEmpty(ks[2]))
                     {
                         iqr = iqr.Where(c=>c.P2==ks[2]);
                     }

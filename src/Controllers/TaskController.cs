@@ -73,6 +73,7 @@ namespace spfs.Controllers
 
                 }).ContinueWith(t =>
                 {
+                    if (t.IsFaulted) _logger.LogError(t.Exception, "sync failed");
                     locker.Set();
                 });
 
