@@ -62,14 +62,14 @@ namespace spfs
             {
                 var mssqlDb = EnvConfig.GetMSSQLDb();
                 // A non-empty SQL Server connection string wins; otherwise SQLite is used, and
-                // GetSqlteLiteDb throws if no SQLite path is set either.
+                // GetSqliteDb throws if no SQLite path is set either.
                 if (mssqlDb != null)
                 {
                     optionsBuilder.UseSqlServer(EnvConfig.GetMSSQLDb());
                 }
                 else
                 {
-                    optionsBuilder.UseSqlite($"Data Source={EnvConfig.GetSqlteLiteDb()}");
+                    optionsBuilder.UseSqlite($"Data Source={EnvConfig.GetSqliteDb()}");
                 }
             }
         }
@@ -80,9 +80,9 @@ namespace spfs
         /// <summary>
         /// Upserts one key and saves immediately; any failure is rethrown to the caller.
         /// </summary>
-        public static async Task SetValueAndSaveAsync(this DataContext urlContext, string key, string value)
+        public static async Task SetValueAndSaveAsync(this DataContext context, string key, string value)
         {
-            var set = await TrySetAsync(urlContext, key, value, throwError: true);
+            var set = await TrySetAsync(context, key, value, throwError: true);
         }
         /// <summary>
         /// The distinct IMDb ids of the stored files: those in ids when it is not empty, else id

@@ -65,7 +65,7 @@ namespace spfs
             }
         }
 
-        public static string GetSqlteLiteDb()
+        public static string GetSqliteDb()
         {
             if (Configs.IsNotNullOrCountEqualsZero())
             {

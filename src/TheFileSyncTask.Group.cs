@@ -10,7 +10,7 @@ namespace spfs
     partial class TheFileSyncTask
     {
         /// <summary>
-        /// Hands the root items of this run's folders to DoStuffAsync: a TV run takes the folders
+        /// Hands the root items of this run's folders to SyncItemsAsync: a TV run takes the folders
         /// whose name starts with "tv", a movie run the others.
         /// </summary>
         private async Task SyncGroupAsync()
@@ -31,7 +31,7 @@ namespace spfs
                 var items = await host.InternetService.GetRootAsync(host, "/");
                 list.AddRange(items.Where(c => ItemNames.IsNullOrCountEqualsZero() || ItemNames.Contains(c.name)).Select(c => (c, (IInternetAccessEntry)host)));
             }
-            await DoStuffAsync(list);
+            await SyncItemsAsync(list);
         }
     }
 }

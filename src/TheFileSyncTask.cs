@@ -43,7 +43,7 @@ namespace spfs
         public string[] ItemNames { get; set; }
         public bool Force { get; set; }
 
-        private async Task DoStuffAsync(List<(IInternetItem item, IInternetAccessEntry host)> list)
+        private async Task SyncItemsAsync(List<(IInternetItem item, IInternetAccessEntry host)> list)
         {
             var count = 0;
             foreach (var (item, host) in list)
@@ -87,7 +87,7 @@ namespace spfs
         {
             var key = "SMF_TheFileSyncTask";
             // Without an id this reads the shared key. With an id it reads the per-item key
-            // written in DoStuffAsync.
+            // written in SyncItemsAsync.
             if (id.IsNotNullOrEmptyString()) key = "SMF_TheFileSyncTask_" + id;
             MoviesFinder.KeyValue[] arr;
             var finder = FinderServiceX.Create(string.Empty, 0, null);
@@ -167,39 +167,39 @@ namespace spfs
                         RecordUpdated = now,
                     };
                     string imdbId = null;
-                    var mFound = false;
+                    var corrected = false;
                     // A stored correction for this key takes priority over the name search. It
                     // also marks the file as not needing verification.
                     if (await Utils.GetIndexAsync($"SMF_CorrectIMDbId_{theFile.Key.GetStringStableHashCode()}") is MoviesFinder.KeyValue[] arr)
                     {
                         imdbId = arr.FirstOrDefault().Value;
-                        mFound = true;
+                        corrected = true;
                         theFile.RequiredVerify = false;
                     }
                     // Searches by the corrected id when there is one, otherwise by the file name.
                     var iMDb = await IMDbService.TryScorpioSearchAsync(imdbId ?? fileName, imdbId);
                     if (iMDb == null && items.Length > 1)
                     {
-                        var c = items.SkipLast(1).LastOrDefault();
+                        var parent = items.SkipLast(1).LastOrDefault();
                         // The parent folder name is tried only for a large main file. The file
                         // must be over 60% of the parent's size and over 409629778 bytes, and must
                         // not be named 0.mkv to 4.mkv. For a parent of 1,000,000,000 bytes, the
                         // file must exceed 600,000,000 bytes.
-                        if (fileInfo.size > c.size * 0.6 && fileInfo.size > 409629778L && fileInfo.name != "0.mkv" && fileInfo.name != "1.mkv" && fileInfo.name != "2.mkv" && fileInfo.name != "3.mkv" && fileInfo.name != "4.mkv")
+                        if (fileInfo.size > parent.size * 0.6 && fileInfo.size > 409629778L && fileInfo.name != "0.mkv" && fileInfo.name != "1.mkv" && fileInfo.name != "2.mkv" && fileInfo.name != "3.mkv" && fileInfo.name != "4.mkv")
                         {
-                            iMDb = await IMDbService.TryScorpioSearchAsync(c.name, null);
+                            iMDb = await IMDbService.TryScorpioSearchAsync(parent.name, null);
                         }
                     }
 
                     // Nothing is stored unless the match has both an id and a title. Unmatched
                     // files leave the database untouched.
-                    if (iMDb is IMDb mm && !string.IsNullOrEmpty(mm.imdbID) && !string.IsNullOrEmpty(mm.Title))
+                    if (iMDb is IMDb match && !string.IsNullOrEmpty(match.imdbID) && !string.IsNullOrEmpty(match.Title))
                     {
-                        theFile.IMDbID = mm.imdbID;
+                        theFile.IMDbID = match.imdbID;
 
                         // Season and episode are parsed from the file name only for series. For
                         // films they stay unset.
-                        if (mm.Type == "series")
+                        if (match.Type == "series")
                         {
                             var season = Helper.TVShowSeason(theFile.FileName);
                             if (!string.IsNullOrEmpty(season) && int.TryParse(season, out var seasonInt))
@@ -225,7 +225,7 @@ namespace spfs
                             file.RecordUpdated = now;
                             // Verification is cleared only by a stored correction and never set
                             // back to required here.
-                            if (mFound) file.RequiredVerify = false;
+                            if (corrected) file.RequiredVerify = false;
                             await context.SaveChangesAsync();
                             WriteMessage("Update " + theFile.FileName);
                         }
@@ -285,9 +285,9 @@ namespace spfs
             }
         }
 
-        private void WriteMessage(string v)
+        private void WriteMessage(string message)
         {
-            Utils.Log(v);
+            Utils.Log(message);
         }
     }
 }

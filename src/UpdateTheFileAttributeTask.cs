@@ -78,38 +78,38 @@ namespace spfs
         public static async Task<FFProbeProfile.Rootobject> GetIndexRuntime(string key)
         {
             var filename = "";
-            var _data = await FinderServiceX.Create(filename).GetValuesAsync(key);
-            return _data?.FirstOrDefault()?.Value?.FromJSONObject<FFProbeProfile.Rootobject>();
+            var values = await FinderServiceX.Create(filename).GetValuesAsync(key);
+            return values?.FirstOrDefault()?.Value?.FromJSONObject<FFProbeProfile.Rootobject>();
         }
 
         public string TheFileKey { get; set; }
 
         public async Task RunAsync()
         {
-            using var _context = new DataContext();
+            using var context = new DataContext();
             // Only files with an IMDb ID that still lack an audio channel count or a duration are
             // picked up. Once both are set, the file drops out of later runs.
-            var queriable = _context.Files.Where(c => c.IMDbID != null && (c.AudioChannelCount == null || c.DurationSeconds == null)).AsQueryable();
+            var query = context.Files.Where(c => c.IMDbID != null && (c.AudioChannelCount == null || c.DurationSeconds == null)).AsQueryable();
             if (TheFileKey.IsNotNullOrEmptyString())
             {
-                queriable = queriable.Where(c => c.Key == TheFileKey);
+                query = query.Where(c => c.Key == TheFileKey);
             }
             // The keys are loaded into an array before the loop, so the query is finished before
             // each file is saved.
-            var result = queriable.Select(c => c.Key).ToArray();
+            var result = query.Select(c => c.Key).ToArray();
             if (!result.IsNullOrCountEqualsZero())
                 foreach (var key in result)
                 {
-                    await UpdateTheFileAttributeAsync(_context, key);
+                    await UpdateTheFileAttributeAsync(context, key);
                 }
         }
 
-        private async Task UpdateTheFileAttributeAsync(DataContext _context, string theFileKey)
+        private async Task UpdateTheFileAttributeAsync(DataContext context, string theFileKey)
         {
-            var theFile = _context.Files.Find(theFileKey);
+            var theFile = context.Files.Find(theFileKey);
             // This key has to match the one the probe results were stored under: the IMDb ID plus
             // the stable hash of the file key.
-            var ffProbeData = _context.KeyValues.Find($"SMF_MediaProfile_{theFile.IMDbID}_{theFileKey.GetStableHashCode()}");
+            var ffProbeData = context.KeyValues.Find($"SMF_MediaProfile_{theFile.IMDbID}_{theFileKey.GetStableHashCode()}");
 
             if (theFile != null && ffProbeData != null)
             {
@@ -117,18 +117,18 @@ namespace spfs
 
                 // Subtitle fields are set only when at least one subtitle stream exists. Otherwise
                 // earlier values are kept.
-                var SubtitleStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "subtitle")?.ToList();
-                if (!SubtitleStreams.IsNullOrCountEqualsZero())
+                var subtitleStreams = ffProbeProfile?.streams?.Where(c => c.codec_type == "subtitle")?.ToList();
+                if (!subtitleStreams.IsNullOrCountEqualsZero())
                 {
-                    theFile.SubtitleCount = SubtitleStreams.Count;
-                    var languages = SubtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.language))?.ToArray();
+                    theFile.SubtitleCount = subtitleStreams.Count;
+                    var languages = subtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.language))?.ToArray();
                     if (languages.Length > 0)
                     {
                         // Streams without a language are left out, so positions here may not line
                         // up with the titles list.
                         theFile.SubtitleLanguages = string.Join(",", languages.Select(c => c.tags?.language));
                     }
-                    var titles = SubtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.title))?.ToArray();
+                    var titles = subtitleStreams.Where(c => !string.IsNullOrEmpty(c.tags?.title))?.ToArray();
                     if (titles.Length > 0)
                     {
                         theFile.SubtitleLanguageTitles = string.Join(",", titles.Select(c => c.tags?.title));
@@ -176,8 +176,8 @@ namespace spfs
                     var videoDuration = ffProbeProfile?.format?.duration;
                     if (!videoDuration.IsNullOrCountEqualsZero())
                     {
-                        var max_videoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration, CultureInfo.InvariantCulture)));
-                        theFile.DurationSeconds = (long)max_videoDuration.TotalSeconds;
+                        var maxVideoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration, CultureInfo.InvariantCulture)));
+                        theFile.DurationSeconds = (long)maxVideoDuration.TotalSeconds;
                     }
                 }
                 // This is the fallback when the container gives no duration: the longest video
@@ -202,7 +202,7 @@ namespace spfs
 
                 // Changes are saved once per file, so files handled before a failing one keep
                 // their updates.
-                await _context.SaveChangesAsync();
+                await context.SaveChangesAsync();
             }
         }
     }

@@ -126,10 +126,10 @@ namespace spfs.Controllers
             {
                 // Ids with no local file are skipped, so the list can be shorter than the number
                 // of ids found.
-                var _f = item.LocalPath();
-                if ( _f != null )
+                var localFile = item.LocalPath();
+                if ( localFile != null )
                 {
-                    items.Add( _f );
+                    items.Add( localFile );
                 }
             }
             return items;

@@ -16,11 +16,11 @@ namespace spfs.Controllers
     [ApiController]
     public class KeyValueController : ControllerBase
     {
-        private readonly DataContext urlContext;
+        private readonly DataContext context;
 
-        public KeyValueController(DataContext urlContext)
+        public KeyValueController(DataContext context)
         {
-            this.urlContext = urlContext;
+            this.context = context;
         }
 
         /// <summary>
@@ -37,54 +37,54 @@ namespace spfs.Controllers
                 var ks = k.Split('_');
 
                 // 进行操作
-                IQueryable<KeyValue> iqr = urlContext.KeyValues.AsQueryable();
+                IQueryable<KeyValue> query = context.KeyValues.AsQueryable();
                 for (int i=0; i<ks.Length; i++)
                 {
                     if (i == 0 && !string.IsNullOrEmpty(ks[0]))
                     {
-                        iqr = iqr.Where(c=>c.P0==ks[0]);
+                        query = query.Where(c=>c.P0==ks[0]);
                     }
                     if (i == 1 && !string.IsNullOrEmpty(ks[1]))
                     {
-                        iqr = iqr.Where(c=>c.P1==ks[1]);
+                        query = query.Where(c=>c.P1==ks[1]);
                     }
                     if (i == 2 && !string.IsNullOrEmpty(ks[2]))
                     {
-                        iqr = iqr.Where(c=>c.P2==ks[2]);
+                        query = query.Where(c=>c.P2==ks[2]);
                     }
                     if (i == 3 && !string.IsNullOrEmpty(ks[3]))
                     {
-                        iqr = iqr.Where(c=>c.P3 == ks[3]);
+                        query = query.Where(c=>c.P3 == ks[3]);
                     }
                     if (i == 4 && !string.IsNullOrEmpty(ks[4]))
                     {
-                        iqr = iqr.Where(c => c.P4 == ks[4]);
+                        query = query.Where(c => c.P4 == ks[4]);
                     }
                     if (i == 5 && !string.IsNullOrEmpty(ks[5]))
                     {
-                        iqr = iqr.Where(c => c.P5 == ks[5]);
+                        query = query.Where(c => c.P5 == ks[5]);
                     }
                     if (i == 6 && !string.IsNullOrEmpty(ks[6]))
                     {
-                        iqr = iqr.Where(c => c.P6 == ks[6]);
+                        query = query.Where(c => c.P6 == ks[6]);
                     }
                     if (i == 7 && !string.IsNullOrEmpty(ks[7]))
                     {
-                        iqr = iqr.Where(c => c.P7 == ks[7]);
+                        query = query.Where(c => c.P7 == ks[7]);
                     }
                     if (i == 8 && !string.IsNullOrEmpty(ks[8]))
                     {
-                        iqr = iqr.Where(c => c.P8 == ks[8]);
+                        query = query.Where(c => c.P8 == ks[8]);
                     }
                     if (i == 9 && !string.IsNullOrEmpty(ks[9]))
                     {
-                        iqr = iqr.Where(c => c.P9 == ks[9]);
+                        query = query.Where(c => c.P9 == ks[9]);
                     }
                 }
                 // The whole key must still be a prefix of Key, so the per-part filters narrow the
                 // query but cannot widen it beyond the StartsWith match.
-                iqr = iqr.Where(c => c.Key.StartsWith(k));
-                var value = await iqr.ToListAsync();
+                query = query.Where(c => c.Key.StartsWith(k));
+                var value = await query.ToListAsync();
                 if (value.Any())
                 {
                     return Ok(value);
@@ -116,12 +116,12 @@ namespace spfs.Controllers
                 // ID删除
                 if (ks.Length>2)
                 {
-                    var value = await urlContext.KeyValues.Where(c => c.Key.StartsWith(k)).ToListAsync();
+                    var value = await context.KeyValues.Where(c => c.Key.StartsWith(k)).ToListAsync();
                     if (value.Any())
                     {
                         // 删除
-                        urlContext.KeyValues.RemoveRange(value);
-                        await urlContext.SaveChangesAsync();
+                        context.KeyValues.RemoveRange(value);
+                        await context.SaveChangesAsync();
                     }                    
                 }
                 return Ok();
@@ -142,7 +142,7 @@ namespace spfs.Controllers
         {
             try
             {
-                await DbRepo.SetValueAndSaveAsync(urlContext, body.Key, body.Value);
+                await DbRepo.SetValueAndSaveAsync(context, body.Key, body.Value);
                 return Ok();
             }
             catch (Exception)
@@ -163,7 +163,7 @@ namespace spfs.Controllers
             {
                 // Tasks are recognised only by P1 being "DownloadTasks"; the task's identifier is
                 // read from P2 and compared with the file's IMDbID.
-                var kvs = await urlContext.KeyValues.Where(c => c.P1 == "DownloadTasks").ToListAsync();
+                var kvs = await context.KeyValues.Where(c => c.P1 == "DownloadTasks").ToListAsync();
                 // 统计数量
                 var NotComplatedCount = kvs.Count(x => x.Value == "0");
                 var ExistCount = kvs.Count(x => x.Value == "1");
@@ -175,8 +175,8 @@ namespace spfs.Controllers
                     {
                         // This runs one synchronous query per task inside the loop, so the number
                         // of database round trips grows with the number of queued tasks.
-                        var fb = urlContext.Files.FirstOrDefault(c => c.IMDbID == item.P2);
-                        if (fb != null)
+                        var file = context.Files.FirstOrDefault(c => c.IMDbID == item.P2);
+                        if (file != null)
                         {
                             item.Value = "1";
                         }
@@ -193,7 +193,7 @@ namespace spfs.Controllers
                         }
                     }
                 }
-                await urlContext.SaveChangesAsync();
+                await context.SaveChangesAsync();
                 return Ok(new { NotComplatedCount, ExistCount , DeletedCount});
             }
             catch (Exception)

@@ -16,10 +16,10 @@ namespace spfs.Controllers
     [Route("api/[controller]")]
     public class TaskController : ControllerBase
     {
-        private readonly ILogger<FoldersController> _logger;
+        private readonly ILogger<TaskController> _logger;
         private readonly IHubContext<LogHub> _hub;
 
-        public TaskController(ILogger<FoldersController> logger, IHubContext<LogHub> hub)
+        public TaskController(ILogger<TaskController> logger, IHubContext<LogHub> hub)
         {
             _logger = logger;
             _hub = hub;

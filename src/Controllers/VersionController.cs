@@ -7,9 +7,9 @@ namespace spfs.Controllers
     [Route("api/[controller]")]
     public class VersionController : ControllerBase
     {
-        private readonly ILogger<FoldersController> _logger;
+        private readonly ILogger<VersionController> _logger;
 
-        public VersionController(ILogger<FoldersController> logger)
+        public VersionController(ILogger<VersionController> logger)
         {
             _logger = logger;
         }
