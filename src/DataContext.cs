@@ -65,7 +65,7 @@ namespace spfs
                 // GetSqliteDb throws if no SQLite path is set either.
                 if (mssqlDb != null)
                 {
-                    optionsBuilder.UseSqlServer(EnvConfig.GetMSSQLDb());
+                    optionsBuilder.UseSqlServer(mssqlDb);
                 }
                 else
                 {
@@ -82,7 +82,7 @@ namespace spfs
         /// </summary>
         public static async Task SetValueAndSaveAsync(this DataContext context, string key, string value)
         {
-            var set = await TrySetAsync(context, key, value, throwError: true);
+            await TrySetAsync(context, key, value, throwError: true);
         }
         /// <summary>
         /// The distinct IMDb ids of the stored files: those in ids when it is not empty, else id

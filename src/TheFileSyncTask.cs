@@ -35,9 +35,7 @@ namespace spfs
         {
             Utils.Log("TheFileSyncTask v1.2");
             using var context = this.context = new DataContext();
-            var logs = new List<string>();
             await SyncGroupAsync();
-            if (logs.IsNotNullOrCountEqualsZero()) Utils.Log(string.Join(System.Environment.NewLine, logs));
         }
 
         public string[] ItemNames { get; set; }
@@ -89,9 +87,7 @@ namespace spfs
             // Without an id this reads the shared key. With an id it reads the per-item key
             // written in SyncItemsAsync.
             if (id.IsNotNullOrEmptyString()) key = "SMF_TheFileSyncTask_" + id;
-            MoviesFinder.KeyValue[] arr;
-            var finder = FinderServiceX.Create(string.Empty, 0, null);
-            arr = await finder.GetValuesAsync(key);
+            var arr = await FinderServiceX.Create(string.Empty, 0, null).GetValuesAsync(key);
             // Returns null when the finder gives no array. A stored value that is not a long makes
             // long.Parse throw.
             return arr?.Select(c => new IDTime { Id = c.P2, Time = DateTime.FromBinary(long.Parse(c.Value)) }).ToArray();
@@ -109,7 +105,7 @@ namespace spfs
             // listed as a folder.
             if (items.Any(c => !c.IsFolder))
             {
-                await ProcessFileAsync(host, items.ToArray());
+                await ProcessFileAsync(host, items);
             }
             else
             {

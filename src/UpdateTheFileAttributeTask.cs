@@ -77,8 +77,7 @@ namespace spfs
         /// </summary>
         public static async Task<FFProbeProfile.Rootobject> GetIndexRuntime(string key)
         {
-            var filename = "";
-            var values = await FinderServiceX.Create(filename).GetValuesAsync(key);
+            var values = await FinderServiceX.Create("").GetValuesAsync(key);
             return values?.FirstOrDefault()?.Value?.FromJSONObject<FFProbeProfile.Rootobject>();
         }
 
@@ -89,7 +88,7 @@ namespace spfs
             using var context = new DataContext();
             // Only files with an IMDb ID that still lack an audio channel count or a duration are
             // picked up. Once both are set, the file drops out of later runs.
-            var query = context.Files.Where(c => c.IMDbID != null && (c.AudioChannelCount == null || c.DurationSeconds == null)).AsQueryable();
+            var query = context.Files.Where(c => c.IMDbID != null && (c.AudioChannelCount == null || c.DurationSeconds == null));
             if (TheFileKey.IsNotNullOrEmptyString())
             {
                 query = query.Where(c => c.Key == TheFileKey);
@@ -176,8 +175,8 @@ namespace spfs
                     var videoDuration = ffProbeProfile?.format?.duration;
                     if (!videoDuration.IsNullOrCountEqualsZero())
                     {
-                        var maxVideoDuration = TimeSpan.FromSeconds(videoDuration.Max(d => double.Parse(videoDuration, CultureInfo.InvariantCulture)));
-                        theFile.DurationSeconds = (long)maxVideoDuration.TotalSeconds;
+                        var formatDuration = TimeSpan.FromSeconds(double.Parse(videoDuration, CultureInfo.InvariantCulture));
+                        theFile.DurationSeconds = (long)formatDuration.TotalSeconds;
                     }
                 }
                 // This is the fallback when the container gives no duration: the longest video

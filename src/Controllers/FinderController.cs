@@ -1,4 +1,5 @@
 using bosxixi.Toolkit;
+using bosxixi.ScorpioPlayer.Core;
 
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -81,12 +82,12 @@ namespace spfs.Controllers
         [HttpGet]
         public IActionResult NewHighSpeed()
         {
-            // Only active entries with content source 3 and a linked file count, newest first; the
+            // Only active entries from a file server and a linked file count, newest first; the
             // ids are joined as one comma-separated string after duplicates are removed.
-            var IMDbIDs = lookup.FileEntries.Include(c => c.TheFile).Where( c => c.TheFile != null ).Where( c => (int)c.AccessSource.ContentSource == 3 && c.IsActive ).OrderByDescending( c => c.RecordCreated ).Select( c => c.TheFile.IMDbID ).ToArray();
+            var IMDbIDs = lookup.FileEntries.Include(c => c.TheFile).Where( c => c.TheFile != null ).Where( c => c.AccessSource.ContentSource == ContentSource.FileServer && c.IsActive ).OrderByDescending( c => c.RecordCreated ).Select( c => c.TheFile.IMDbID ).ToArray();
             if ( IMDbIDs.Any() )
             {
-                return Ok(string.Join(",",IMDbIDs.DistinctBy(c=>c).ToArray()));
+                return Ok(string.Join(",",IMDbIDs.Distinct().ToArray()));
             }
             return NotFound();
         }
