@@ -43,7 +43,7 @@ namespace spfs
                 public int width { get; set; }
                 public int height { get; set; }
                 public string duration { get; set; }
-                public Tags1 tags { get; set; }
+                public StreamTags tags { get; set; }
                 public int? channels { get; set; }
                 public int? bits_per_sample { get; set; }
             }
@@ -64,7 +64,7 @@ namespace spfs
                 public int timed_thumbnails { get; set; }
             }
 
-            public class Tags1
+            public class StreamTags
             {
                 public string title { get; set; }
                 public string language { get; set; }
